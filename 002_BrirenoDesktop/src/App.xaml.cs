@@ -17,6 +17,7 @@ using Windows.Foundation;
 using Windows.UI.Text;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Brireno.Ipc;
 
 // To learn more about WinUI, the WinUI project structure,
 // and more about our project templates, see: http://aka.ms/winui-project-info.
@@ -26,14 +27,14 @@ namespace Brireno.Desktop
     /// <summary>
     /// Provides application-specific behavior to supplement the default Application class.
     /// </summary>
-    public partial class App : global::Microsoft.UI.Xaml.Application
+    public partial class App : Application
     {
-        private readonly global::Microsoft.Extensions.Hosting.IHost _host;
+        private readonly IHost _host;
 
         /// <summary>
         /// Gets the root <see cref="Window"/> of the application.
         /// </summary>
-        private global::Microsoft.UI.Xaml.Window _window;
+        private Window _window;
 
         /// <summary>
         /// Initializes the singleton application object. This is the first line of authored code
@@ -43,11 +44,11 @@ namespace Brireno.Desktop
         {
             this.InitializeComponent();
 
-            var builder = global::Microsoft.Extensions.Hosting.Host.CreateApplicationBuilder();
-            global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<Brireno.Ipc.IAgentPipeClient, Brireno.Ipc.AgentPipeClient>(builder.Services);
-            global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddSingleton<global::Brireno.Desktop.IDesktopStrings, global::Brireno.Desktop.DesktopStrings>(builder.Services);
-            global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddTransient<global::Brireno.Desktop.MainWindowViewModel>(builder.Services);
-            global::Microsoft.Extensions.DependencyInjection.ServiceCollectionServiceExtensions.AddTransient<global::Brireno.Desktop.MainWindow>(builder.Services);
+            var builder = Host.CreateApplicationBuilder();
+            builder.Services.AddSingleton<IAgentPipeClient, AgentPipeClient>();
+            builder.Services.AddSingleton<IDesktopStrings, DesktopStrings>();
+            builder.Services.AddTransient<MainWindowViewModel>();
+            builder.Services.AddTransient<MainWindow>();
             _host = builder.Build();
         }
 
@@ -55,7 +56,7 @@ namespace Brireno.Desktop
         /// Invoked when the application is launched.
         /// </summary>
         /// <param name="args">Details about the launch request and process.</param>
-        protected override async void OnLaunched(global::Microsoft.UI.Xaml.LaunchActivatedEventArgs args)
+        protected override async void OnLaunched(LaunchActivatedEventArgs args)
         {
             await _host.StartAsync();
             _window = _host.Services.GetRequiredService<MainWindow>();
@@ -63,7 +64,7 @@ namespace Brireno.Desktop
             _window.Activate();
         }
 
-        private async void WindowClosed(object sender, global::Microsoft.UI.Xaml.WindowEventArgs args)
+        private async void WindowClosed(object sender, WindowEventArgs args)
         {
             await _host.StopAsync(TimeSpan.FromSeconds(3));
             _host.Dispose();

@@ -15,16 +15,18 @@ using System;
 using System.Runtime.CompilerServices;
 using Windows.Foundation;
 using Windows.UI.Text;
+using Microsoft.UI.Windowing;
+using Windows.Graphics;
 
 namespace Brireno.Desktop
 {
-    public sealed partial class MainWindow : global::Microsoft.UI.Xaml.Window {
+    public sealed partial class MainWindow : Window {
         /// <summary>
-        /// Gets the main page view model.
+        /// Gets the main window's view model.
         /// </summary>
         public MainWindowViewModel ViewModel {get;}
-        private static readonly global::Windows.Graphics.SizeInt32 DefaultSize = new(720, 960);
-        private static readonly global::Windows.Graphics.SizeInt32 MinimumSize = new(600, 760);
+        private static readonly SizeInt32 DefaultSize = new(720, 960);
+        private static readonly SizeInt32 MinimumSize = new(600, 760);
 
         public MainWindow(MainWindowViewModel viewModel)
         {
@@ -38,9 +40,9 @@ namespace Brireno.Desktop
             ViewModel.InitializeAsync();
         }
 
-        private void AppWindowChanged(global::Microsoft.UI.Windowing.AppWindow sender, global::Microsoft.UI.Windowing.AppWindowChangedEventArgs args)
+        private void AppWindowChanged(AppWindow sender, AppWindowChangedEventArgs args)
         {
-            if (!args.DidSizeChange || sender.Presenter.Kind != global::Microsoft.UI.Windowing.AppWindowPresenterKind.Overlapped) return;
+            if (!args.DidSizeChange || sender.Presenter.Kind != AppWindowPresenterKind.Overlapped) return;
 
             var size = sender.Size;
             if (size.Width >= MinimumSize.Width && size.Height >= MinimumSize.Height) return;
